@@ -1,0 +1,10 @@
+namespace PSUI.ViewModels
+{
+    public interface IScriptHolder
+    {
+        /// <summary>
+        /// Opens the script at the given path; returns whether it succeeded.
+        /// </summary>
+        bool OpenScript(string path);
+    }
+}
