@@ -95,7 +95,7 @@ namespace PascalScript.Printing
 		{
 			switch (ins.Command)
 			{
-				case CommandType.Exit:
+				case CommandType.Return:
 					Output.Write("exit");
 					break;
 				case CommandType.Label:
@@ -108,7 +108,7 @@ namespace PascalScript.Printing
 					break;
 				// Operand 0 is the operation kind, operand 1 is both target and left side and
 				// operand 2 the right side, so "a := a + b" is printed.
-				case CommandType.Calc:
+				case CommandType.Calculate:
 					WriteOp(ins.Operands[1]);
 					Output.Write(" := ");
 					WriteOp(ins.Operands[1]);
@@ -130,37 +130,37 @@ namespace PascalScript.Printing
 					break;
 				// Operand 1 is a boolean that selects whether the loaded value is negated before
 				// it is stored in the implicit flag.
-				case CommandType.Load_I:
+				case CommandType.SetFlag:
 					bool not = (bool)ins.Operands[1];
 					Output.Write("flag := ");
 					if (not)
 						Output.Write("not ");
 					WriteOp(ins.Operands[0]);
 					break;
-				case CommandType.Not:
+				case CommandType.BooleanNot:
 					WriteOp(ins.Operands[0]);
 					Output.Write(" := not ");
 					WriteOp(ins.Operands[0]);
 					break;
-				case CommandType.Branch:
+				case CommandType.Goto:
 					Output.Write("goto ");
 					int labelAddr = Helpers.OpToAddr(ins.Operands[0]);
 					Output.Write(AddrToLabel(labelAddr));
 					break;
-				// Pairs with Load_I: the jump is taken when the implicit flag holds, so the two
+				// Pairs with SetFlag: the jump is taken when the implicit flag holds, so the two
 				// print as "flag := ..." then "if flag then goto".
-				case CommandType.Bne_I:
+				case CommandType.FlagGoto:
 					var addr = Helpers.OpToAddr(ins.Operands[0]);
 					Output.Write(string.Format("if flag then goto {0}", AddrToLabel(addr)));
 					break;
-				// Operand 0 is the tested value and operand 1 the target; only the Bne form adds
+				// Operand 0 is the tested value and operand 1 the target; only the ConditionalNotGoto form adds
 				// "not" before the value.
-				case CommandType.CondBeq:
-				case CommandType.CondBne:
+				case CommandType.ConditionalGoto:
+				case CommandType.ConditionalNotGoto:
 					var addr2 = Helpers.OpToAddr(ins.Operands[1]);
 					Output.Write("if ");
 
-					if (ins.Command == CommandType.CondBne)
+					if (ins.Command == CommandType.ConditionalNotGoto)
 						Output.Write("not ");
 
 					WriteOp(ins.Operands[0]);
@@ -170,18 +170,18 @@ namespace PascalScript.Printing
 				case CommandType.Call:
 					WriteOp(ins.Operands[0]);
 					break;
-				case CommandType.ViaInc:
+				case CommandType.Inc:
 					Output.Write("inc(");
 					WriteOp(ins.Operands[0]);
 					Output.Write(')');
 					break;
-				case CommandType.ViaDec:
+				case CommandType.Dec:
 					Output.Write("dec(");
 					WriteOp(ins.Operands[0]);
 					Output.Write(')');
 					break;
 				// Operand 0 receives the address of operand 1, shown with a leading ampersand.
-				case CommandType.Ldloca:
+				case CommandType.SetPointer:
 					WriteOp(ins.Operands[0]);
 					Output.Write(" := &");
 					WriteOp(ins.Operands[1]);
@@ -235,10 +235,10 @@ namespace PascalScript.Printing
 				case PSMethod method:
 					WriteMethodHeaderWithoutExternal(method);
 					break;
-				// Anything unrecognised relies on its own ToString, so a null operand here would
-				// throw.
+				// Anything unrecognised relies on its own ToString; an absent operand, such as a
+				// missing exception-handler block, prints as nil.
 				default:
-					Output.Write(op.ToString());
+					Output.Write(op?.ToString() ?? "nil");
 					break;
 			}
 		}
@@ -664,7 +664,7 @@ namespace PascalScript.Printing
 					if (i < method.Decl.Params.Count)
 					{
 						var paramDecl = method.Decl.Params[i];
-						if (paramDecl.AccessType != ParamAccessType.None)
+						if (paramDecl.AccessType != ParamAccessType.In)
 						{
 							WriteCommentBegin();
 							WriteAccessType(paramDecl.AccessType);
@@ -705,12 +705,12 @@ namespace PascalScript.Printing
 		{
 			switch (type)
 			{
-				case ParamAccessType.None:
+				case ParamAccessType.In:
 					return false;
 				case ParamAccessType.Out:
 					Output.Write("out");
 					return true;
-				case ParamAccessType.Var:
+				case ParamAccessType.InOut:
 					Output.Write("var");
 					return true;
 				default:
