@@ -20,5 +20,7 @@ namespace PascalScript
         public static string AutoProcNamePrefix = "Proc";
         public static string AutoFuncNamePrefix = "Func";
         public static string AutoArgNamePrefix = "Arg";
+        public static string AutoVarNamePrefix = "Var";
+        public static string ResultName = "Result";
     }
 }
