@@ -1,6 +1,5 @@
 using ICSharpCode.AvalonEdit;
 using ICSharpCode.AvalonEdit.Folding;
-using ICSharpCode.NRefactory.CSharp;
 using System.Windows;
 using ICSharpCode.ILSpy.TextView;
 using ICSharpCode.Decompiler;
@@ -56,6 +55,13 @@ namespace PSUI.Views
 			{
 				FoldingManager.Uninstall(this.CurrentFoldingManager);
 				this.CurrentFoldingManager = null;
+			}
+
+			// No routine picked, as after another script is opened: the view is emptied.
+			if (vm == null)
+			{
+				this.Document = null;
+				return;
 			}
 
 			// The whole routine is printed into a fresh output first; only then is the editor's
