@@ -1,7 +1,6 @@
 // Plain WPF stand-in for the AvalonEdit text editor, which no package registry serves here: a
 // read-only text box that shows its document's text. Folding is kept as data only.
 using System.Collections.Generic;
-using System.Linq;
 using System.Windows.Controls;
 using System.Windows.Media;
 
@@ -87,7 +86,7 @@ namespace ICSharpCode.AvalonEdit.Folding
 		public void UpdateFoldings(IEnumerable<NewFolding> foldings, int firstErrorOffset)
 		{
 			Foldings.Clear();
-			Foldings.AddRange(foldings.ToList());
+			Foldings.AddRange(foldings);
 		}
 	}
 }

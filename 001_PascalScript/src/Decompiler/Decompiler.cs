@@ -79,7 +79,10 @@ namespace PascalScript.Decompiler
                 Params[first--] = new LocalVariable { Name = param.Name, Type = param.Type };
             }
 
-            var targets = new HashSet<long>(code.SelectMany(JumpTargets));
+            // Jump and handler targets, as the control flow of the disassembled code gives them.
+            var walker = new CodeWalker(method, code);
+            walker.WalkFromStart();
+            var targets = walker.InRefs.Where(r => r.Value.Any(e => e.Type != EdgeType.Straight)).Select(r => (long)r.Key).ToHashSet();
             var result = new List<Instruction>();
             foreach (var ins in code)
             {
@@ -94,24 +97,6 @@ namespace PascalScript.Decompiler
 
             InlineValueArguments(result);
             return result.Where(i => i.Command != CommandType.Nop).ToList();
-        }
-
-        static IEnumerable<long> JumpTargets(Instruction ins)
-        {
-            switch (ins.Command)
-            {
-                case CommandType.Goto:
-                case CommandType.FlagGoto:
-                case CommandType.PopTwiceAndGoto:
-                    return new long[] { Helpers.OpToAddr(ins.Operands[0]) };
-                case CommandType.ConditionalGoto:
-                case CommandType.ConditionalNotGoto:
-                    return new long[] { Helpers.OpToAddr(ins.Operands[1]) };
-                case CommandType.PushExceptionHandler:
-                    return ins.Operands.Where(o => o != null).Select(o => (long)Helpers.OpToAddr(o));
-                default:
-                    return Enumerable.Empty<long>();
-            }
         }
 
         Instruction RewriteInstruction(Instruction ins)
