@@ -835,6 +835,12 @@ namespace PascalScript {
                     type.Name = name;
                 }
 
+                // An unnamed type is named here, as AddType would name its copy, so that the element
+                // and field types of later types are the named objects that Types holds.
+                if (string.IsNullOrEmpty(type.Name)) {
+                    type.Name = PSType.CodeToTypeName(typeCode, types.Count);
+                }
+
                 // Types only carry an attribute list from build 21 on.
                 if (header.PSBuildNo >= 21) {
                     type.Attributes = ReadAttributes(stream);

@@ -50,6 +50,21 @@ namespace PascalScript.Tests
             Assert.Equal("Integer", script.Methods[4].Decl.Result.Type.Name);
             Assert.Equal(7, script.Vars.Count);
             Assert.Equal(new[] { "gvar_0", "String" }, new[] { script.Vars[0].Name, script.Vars[0].Type.Name });
+
+            // Integer, array of Integer, a record of that array, an array of that record: all but the first unnamed.
+            var ms = new MemoryStream();
+            var w = new BinaryWriter(ms);
+            foreach (var v in new[] { 0x53504649, 23, 4, 1, 0, 0, 0 }) w.Write(v);
+            w.Write((byte)TypeCode.S32); w.Write(0);
+            w.Write((byte)TypeCode.Array); w.Write(0); w.Write(0);
+            w.Write((byte)TypeCode.Record); w.Write(1); w.Write(1); w.Write(0);
+            w.Write((byte)TypeCode.Array); w.Write(2); w.Write(0);
+            w.Write((byte)2); w.Write(0); w.Write(0);
+            w.Write(5); w.Write("!MAIN".ToCharArray()); w.Write(2); w.Write("-1".ToCharArray());
+            var nested = Script.ReadScript(new MemoryStream(ms.ToArray()));
+            Assert.Same(nested.Types[1], Assert.IsType<PSRecord>(nested.Types[2]).Fields[0].Type);
+            Assert.Same(nested.Types[2], Assert.IsType<PSArray>(nested.Types[3]).Type);
+            Assert.Equal("Array3", nested.Types[3].Name);
         }
 
         [Fact]
