@@ -272,13 +272,11 @@ namespace PascalScript
 
             ss.Append(Proc.Name);
             ss.Append("(");
-            foreach (var val in ParamValues)
+            for (var i = 0; i < ParamValues.Count; i++)
             {
-                ss.Append(val.ToString());
-                // The separator test compares against the last element, so a value that occurs
-                // more than once, including the last one, is written without a following comma; a
-                // null value throws when it is rendered.
-                if (val != ParamValues.Last())
+                // A null value throws when it is rendered.
+                ss.Append(ParamValues[i].ToString());
+                if ((i + 1) != ParamValues.Count)
                 {
                     ss.Append(", ");
                 }

@@ -683,9 +683,8 @@ namespace PascalScript {
             var flags = (ProcFlags)stream.ReadUInt8();
 
             if (flags.HasFlag(ProcFlags.External)) {
-                // An external name length is one signed byte, so a byte of 0x80 or above reads as
-                // negative.
-                proc.Name = stream.ReadString(stream.ReadInt8(), Consts.StringEncoding);
+                // An external name length is one unsigned byte.
+                proc.Name = stream.ReadString(stream.ReadUInt8(), Consts.StringEncoding);
 
                 if (flags.HasFlag(ProcFlags.HasDecl)) {
                     var bytes = stream.ReadBytes(stream.ReadInt32());
