@@ -68,7 +68,7 @@ namespace PascalScript.Printing
 		}
 		void WriteInstructionRaw(Instruction ins)
 		{
-			Output.Write(string.Format("{0}", ins.Command));
+			Output.Write(ins.Command.ToString());
 			if (ins.Operands.Count != 0)
 				Output.Write(" ");
 
@@ -144,20 +144,18 @@ namespace PascalScript.Printing
 					break;
 				case CommandType.Goto:
 					Output.Write("goto ");
-					int labelAddr = Helpers.OpToAddr(ins.Operands[0]);
-					Output.Write(AddrToLabel(labelAddr));
+					Output.Write(AddrToLabel(Helpers.OpToAddr(ins.Operands[0])));
 					break;
 				// Pairs with SetFlag: the jump is taken when the implicit flag holds, so the two
 				// print as "flag := ..." then "if flag then goto".
 				case CommandType.FlagGoto:
-					var addr = Helpers.OpToAddr(ins.Operands[0]);
-					Output.Write(string.Format("if flag then goto {0}", AddrToLabel(addr)));
+					Output.Write(string.Format("if flag then goto {0}", AddrToLabel(Helpers.OpToAddr(ins.Operands[0]))));
 					break;
 				// Operand 0 is the tested value and operand 1 the target; only the ConditionalNotGoto form adds
 				// "not" before the value.
 				case CommandType.ConditionalGoto:
 				case CommandType.ConditionalNotGoto:
-					var addr2 = Helpers.OpToAddr(ins.Operands[1]);
+					var addr = Helpers.OpToAddr(ins.Operands[1]);
 					Output.Write("if ");
 
 					if (ins.Command == CommandType.ConditionalNotGoto)
@@ -165,7 +163,7 @@ namespace PascalScript.Printing
 
 					WriteOp(ins.Operands[0]);
 					Output.Write(" then goto ");
-					Output.Write(AddrToLabel(addr2));
+					Output.Write(AddrToLabel(addr));
 					break;
 				case CommandType.Call:
 					WriteOp(ins.Operands[0]);
@@ -211,8 +209,7 @@ namespace PascalScript.Printing
 				case IndexAccess index:
 					// write a=b[c] where c b is LocalVariable with Type=Array,
 					// write a=b.c otherwise
-					object source = index.Source;
-					switch (source)
+					switch (index.Source)
 					{
 						// The null-conditional keeps a local with no type from throwing; it simply
 						// takes the dot form.
@@ -383,7 +380,7 @@ namespace PascalScript.Printing
 			{
 				// Only DLL imports go to the import list; other external declarations are dropped
 				// from both lists and never printed.
-				if (m.Decl is DllMethodDecl d)
+				if (m.Decl is DllMethodDecl)
 					imports.Add(m);
 				else
 				{
@@ -602,7 +599,7 @@ namespace PascalScript.Printing
 
 
 			WriteParams(method, true);
-			Outputesult(method);
+			WriteResult(method);
 
 			WriteCallingConvention(method.Decl.CallingConvention, " ");
 			Output.Write(';');
@@ -635,7 +632,7 @@ namespace PascalScript.Printing
 
 			// A property with no parameters is written without brackets; other properties use
 			// square brackets instead of parentheses.
-			if (parenthesis && method.Decl is ClassPropertyDecl && !method.Decl.HasParams)
+			if (parenthesis && property && !method.Decl.HasParams)
 				parenthesis = false;
 
 			if (parenthesis)
@@ -723,7 +720,7 @@ namespace PascalScript.Printing
 		/// The result is printed as ": Type" since name and access type are switched off; a
 		/// procedure writes nothing.
 		/// </summary>
-		protected void Outputesult(PSMethod method)
+		protected void WriteResult(PSMethod method)
 		{
 			if (method.Decl.Result != null)
 				WriteParam(method.Decl.Result, false, false);
@@ -754,7 +751,7 @@ namespace PascalScript.Printing
 		}
 
 		/// <summary>
-		/// Output.Write class definitions.
+		/// Write class definitions.
 		/// </summary>
 		/// <param name="script"></param>
 		/// <returns></returns>
