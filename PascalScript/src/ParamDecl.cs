@@ -8,9 +8,9 @@ namespace PascalScript {
 
         public ParamAccessType AccessType;
 
-        public ParamDecl(ParamAccessType AccessType)
+        public ParamDecl(ParamAccessType accessType)
         {
-            this.AccessType = AccessType;
+            this.AccessType = accessType;
         }
 
         /// <summary>

@@ -303,12 +303,11 @@ namespace PascalScript {
         /// negative slots.
         /// </summary>
         private PSExpression AddressToVariable(uint addr) {
-            if (addr < 0x40000000) {
-                var v = (int)addr;
-                return Vars[v];
+            if (addr < Consts.PSAddrNegativeStackStart) {
+                return Vars[(int)addr];
             }
             else {
-                return new StackVariable((int)addr - 0x60000000);
+                return new StackVariable((int)addr - Consts.PSAddrStackStart);
             }
         }
 
@@ -322,8 +321,7 @@ namespace PascalScript {
                 case TypeCode.ProcPtr: {
                         // Actually, this conversion does not support pointer arithmetics.
                         var procOfs = stream.ReadInt32();
-                        var proc = Methods[procOfs];
-                        return proc;
+                        return Methods[procOfs];
                     }
 
                 case TypeCode.U8:
@@ -605,13 +603,12 @@ namespace PascalScript {
                 ImportTableSize = stream.ReadInt32(),
             };
 
-            const int HEADER_SIG = 0x53504649; // "IFPS"
-            if (h.Signature != HEADER_SIG) {
+            // The signature is "IFPS".
+            if (h.Signature != Consts.PSValidHeader) {
                 throw new Exception("Invalid header signature.");
             }
-            const int MAX_VERSION = 23; // v2.6.0
-            const int MIN_VERSION = 12; // v1.6.9
-            if (h.PSBuildNo > MAX_VERSION || h.PSBuildNo < MIN_VERSION) {
+            // Build 12 (v1.6.9) to build 23 (v2.6.0).
+            if (h.PSBuildNo > Consts.PSCurrentBuildNo || h.PSBuildNo < Consts.PSLowBuildSupport) {
                 throw new Exception("Invalid header build number.");
             }
 
@@ -869,14 +866,14 @@ namespace PascalScript {
         }
 
 
-        private static List<GlobalVariable> ReadVars(Stream stream, PSHeader header, IList<PSType> Types) {
+        private static List<GlobalVariable> ReadVars(Stream stream, PSHeader header, IList<PSType> types) {
             var vars = new List<GlobalVariable>();
 
             for (var i = 0; i < header.VarCount; ++i) {
                 var typeIdx = stream.ReadInt32();
                 var flags = stream.ReadUInt8();
                 var v = new GlobalVariable {
-                    Type = Types[typeIdx],
+                    Type = types[typeIdx],
                 };
                 if ((flags & 1) != 0) {
                     v.Name = stream.ReadString(stream.ReadInt32(), Consts.StringEncoding);
