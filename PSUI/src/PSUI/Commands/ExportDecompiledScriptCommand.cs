@@ -2,7 +2,6 @@ using System;
 using System.Windows.Input;
 using Microsoft.Win32;
 using PascalScript;
-using PascalScript.Decompiler;
 using PascalScript.Printing;
 using PSUI.Printing;
 using PSUI.ViewModels;
@@ -33,11 +32,9 @@ namespace PSUI.Commands
             // nothing.
             if (d.ShowDialog() == true) {
                 try {
-                    using (var decomp = new Decompiler(MainVm.ScriptViewModel.Script, MainVm.ScriptViewModel.ScriptStream)) {
-                        using (var o = new StreamTextOutput(d.FileName)) {
-                            var printer = new Printer(o, MainVm.ScriptViewModel.Script);
-                            printer.WriteProgram(PrintUtils.GetPrePrint(MainVm.ScriptViewModel, o));
-                        }
+                    using (var o = new StreamTextOutput(d.FileName)) {
+                        var printer = new Printer(o, MainVm.ScriptViewModel.Script);
+                        printer.WriteProgram(PrintUtils.GetPrePrint(MainVm.ScriptViewModel, o));
                     }
 
                     // The success notice is only shown after the output file has been disposed.
