@@ -972,16 +972,14 @@ namespace PascalScript {
         public void AddProc(PSMethod proc) {
             if (string.IsNullOrEmpty(proc.Name)) {
                 proc = proc.ShallowCopy();
-                if (proc.Decl is DllMethodDecl) {
-                    proc.Name = (proc.Decl as DllMethodDecl).FunctionName;
+                if (proc.Decl is DllMethodDecl dll) {
+                    proc.Name = dll.FunctionName;
                 }
-                else if (proc.Decl is ClassFunctionDecl) {
-                    var d = proc.Decl as ClassFunctionDecl;
-                    proc.Name = string.Format("{0}.{1}", d.ClassName, d.MethodName);
+                else if (proc.Decl is ClassFunctionDecl function) {
+                    proc.Name = string.Format("{0}.{1}", function.ClassName, function.MethodName);
                 }
-                else if (proc.Decl is ClassPropertyDecl) {
-                    var d = proc.Decl as ClassPropertyDecl;
-                    proc.Name = string.Format("{0}.{1}", d.ClassName, d.PropertyName);
+                else if (proc.Decl is ClassPropertyDecl property) {
+                    proc.Name = string.Format("{0}.{1}", property.ClassName, property.PropertyName);
                 }
                 else if (proc.Decl.HasResult) {
                     proc.Name = string.Format("{0}{1}", Consts.AutoFuncNamePrefix, ProcList.Count);
